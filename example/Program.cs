@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Torritix.DCF.UA.Bradbury.API.Models;
+using Torritix.DCF.UA.Bradbury.API.Plugin.Proxy;
+
+namespace Example
+{
+    /// <summary>
+    /// Does the host's part: it prints the library's events and runs its calls on one catalog.
+    /// </summary>
+    public static class Program
+    {
+        private static readonly ApplicationInfo App = new ApplicationInfo { Name = "Example", Version = "1.0" };
+
+        public static async Task<int> Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("usage: dotnet run --project example -- <catalog.json>");
+                return 2;
+            }
+            Uri catalog = new Uri(Path.GetFullPath(args[0]));
+
+            BradburyOperations.RaiseProgressChangedEventProxy += (sender, e) =>
+            {
+                string error = e.ErrorInfo == null ? "" : $", error {e.ErrorInfo.Code}: {e.ErrorInfo.Message}";
+                Console.WriteLine($"  event {e.ClientRequestID}: stage {e.Stage}, {e.ProgressCompletion}%, final {e.IsFinalResponse}{error}");
+            };
+
+            CurrentProgressInfo state = await BradburyOperations.CheckServiceStateAsync();
+            Console.WriteLine($"Service state: {state.ServiceState}");
+
+            if (!BradburyOperations.GetApplicableUpdatesDataAsyncPrecheck("scan", App, null, catalog))
+            {
+                return 1;
+            }
+            ExtendedApplicableUpdatesData scan = await BradburyOperations.GetApplicableUpdatesDataAsync("scan", App, null, catalog);
+            if (scan == null)
+            {
+                return 1;
+            }
+            foreach (TorritixUpdatePackageInfo update in scan.PdkUpdates)
+            {
+                Console.WriteLine($"Update found: {update.ReleaseId} {update.Name}");
+            }
+            return 0;
+        }
+    }
+}
