@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using Torritix.DCF.UA.Bradbury.API.Models;
@@ -44,6 +45,37 @@ namespace Example
             {
                 Console.WriteLine($"Update found: {update.ReleaseId} {update.Name}");
             }
+
+            if (!BradburyOperations.DownloadUpdatesAsyncPrecheck("download", App, scan.PdkUpdates, null, catalog))
+            {
+                return 1;
+            }
+            UpdatesDownloadResult download = await BradburyOperations.DownloadUpdatesAsync("download", App, scan.PdkUpdates, null, catalog, null);
+            foreach (UpdateComponentDownloadResult item in download?.UpdateComponentDownloadResultList ?? new List<UpdateComponentDownloadResult>())
+            {
+                Console.WriteLine($"Downloaded: {item.UpdateComponent.ReleaseId} {item.UpdateComponent.Name}, code {item.Code}");
+            }
+
+            if (!BradburyOperations.ApplyUpdatesAsyncPrecheck("apply", App, scan.PdkUpdates, null, catalog))
+            {
+                return 1;
+            }
+            ExtendedUpdatesApplyResult apply = await BradburyOperations.ApplyUpdatesAsync("apply", App, scan.PdkUpdates, null, catalog);
+            foreach (ExtensibleUpdateComponentApplyResult item in apply?.UpdateComponentApplyResultList ?? new List<ExtensibleUpdateComponentApplyResult>())
+            {
+                Console.WriteLine($"Applied: {item.UpdateComponent.ReleaseId} {item.UpdateComponent.Name}, code {item.Code}");
+            }
+
+            if (!BradburyOperations.GetApplicableUpdatesDataAsyncPrecheck("rescan", App, null, catalog))
+            {
+                return 1;
+            }
+            ExtendedApplicableUpdatesData rescan = await BradburyOperations.GetApplicableUpdatesDataAsync("rescan", App, null, catalog);
+            if (rescan == null)
+            {
+                return 1;
+            }
+            Console.WriteLine($"Up to date: {string.Join(", ", (IEnumerable<object>)rescan.ExtendedResults["SCAN_UPTO_DATE_DELLUPDATEPACKAGEINFO"])}");
             return 0;
         }
     }

@@ -5,12 +5,14 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Torritix.Asimov.Configuration;
 using Torritix.Asimov.FrameworkCore;
+using Torritix.Asimov.FrameworkCore.Utility;
 using Torritix.Asimov.ServiceShell.Core;
 using Torritix.Asimov.Update;
 using ServiceStates = Torritix.Asimov.ServiceShell.Core.ServiceStateMonitor.ServiceStates;
@@ -20,6 +22,10 @@ namespace Torritix.Asimov.ServiceShell
     public static class TorritixClientManagementService
     {
         private const string CancelMessage = "The operation was cancelled.";
+        /// <summary>
+        /// The code of a package that is not in the catalog, or whose file is missing.
+        /// </summary>
+        private const int PackageNotFoundCode = 1;
 
         private static readonly object _Gate = new object();
         private static ServiceStates _State = ServiceStates.Stopped;
@@ -208,6 +214,70 @@ namespace Torritix.Asimov.ServiceShell
             data.ExtendedResults[ExtendedApplicableUpdatesData.FailedCatalogsKey] = failedCatalogs;
             LastCheck = DateTime.Now;
             return data;
+        }
+
+        internal static UpdatesDownloadResult Download(Operation operation, List<TorritixUpdatePackageInfo> packages, Uri catalogLocation)
+        {
+            List<int> codes = Fetch(operation, packages, catalogLocation, false);
+            return new UpdatesDownloadResult
+            {
+                UpdateComponentDownloadResultList = packages.Select((package, i) => new UpdateComponentDownloadResult { UpdateComponent = package, Code = codes[i] }).ToList()
+            };
+        }
+
+        /// <summary>
+        /// Downloads each package unless it is already in Downloads, then records it as applied.
+        /// </summary>
+        internal static ExtendedUpdatesApplyResult Apply(Operation operation, List<TorritixUpdatePackageInfo> packages, Uri catalogLocation)
+        {
+            List<int> codes = Fetch(operation, packages, catalogLocation, true);
+            lock (_Applied)
+            {
+                _Applied.UnionWith(packages.Where((package, i) => codes[i] == 0).Select(package => package.ReleaseId));
+            }
+            return new ExtendedUpdatesApplyResult
+            {
+                UpdateComponentApplyResultList = packages.Select((package, i) => new ExtensibleUpdateComponentApplyResult { UpdateComponent = package, Code = codes[i] }).ToList()
+            };
+        }
+
+        /// <summary>
+        /// Copies each package's file from its catalog into Downloads, keeping a file already there
+        /// when keepDownloaded is set. Gives each package's code: 0 when its file is in Downloads.
+        /// </summary>
+        private static List<int> Fetch(Operation operation, List<TorritixUpdatePackageInfo> packages, Uri catalogLocation, bool keepDownloaded)
+        {
+            List<TorritixUpdatePackageInfo> catalog = ReadCatalog(catalogLocation, out _);
+            List<string> sources = packages
+                .Select(package => catalog.FirstOrDefault(entry => entry.ReleaseId == package.ReleaseId)?.File)
+                .Select(file => file == null ? null : Path.Combine(Path.GetDirectoryName(catalogLocation.LocalPath), file))
+                .Select(source => source != null && File.Exists(source) ? source : null)
+                .ToList();
+            long totalBytes = sources.Where(source => source != null).Sum(source => new FileInfo(source).Length);
+            string downloads = Directory.CreateDirectory(Path.Combine(FilePathUtility.Home, "Downloads")).FullName;
+            List<int> codes = new List<int>();
+            long bytesDownloaded = 0;
+
+            operation.Tick(ProgressStage.DriverInstallation, 0, packages.Count, null, 0, totalBytes);
+            for (int i = 0; i < packages.Count; i++)
+            {
+                operation.ThrowIfCancelled();
+                int code = PackageNotFoundCode;
+                if (sources[i] != null)
+                {
+                    string target = Path.Combine(downloads, Path.GetFileName(sources[i]));
+                    if (!keepDownloaded || !File.Exists(target))
+                    {
+                        File.Copy(sources[i], target, true);
+                    }
+                    bytesDownloaded += new FileInfo(sources[i]).Length;
+                    code = 0;
+                }
+                codes.Add(code);
+                operation.Tick(ProgressStage.DriverInstallation, i + 1, packages.Count, packages[i], bytesDownloaded, totalBytes);
+            }
+            operation.ThrowIfCancelled();
+            return codes;
         }
 
         private static bool IsApplied(string releaseId)

@@ -125,8 +125,8 @@ namespace Torritix.Asimov.Update
 namespace Torritix.Asimov.UpdateClient
 {
     /// <summary>
-    /// A client of the service. The progress, proxy and extended parameters are taken for the
-    /// framework's signature only: progress reaches clients through the state monitor.
+    /// A client of the service. The progress, proxy and extended parameters and apply's flag are
+    /// taken for the framework's signature only: progress reaches clients through the state monitor.
     /// </summary>
     public class UpdateClient : IDisposable
     {
@@ -144,12 +144,12 @@ namespace Torritix.Asimov.UpdateClient
 
         public Task<UpdatesDownloadResult> DownloadUpdatesAsync(List<TorritixUpdatePackageInfo> updateComponents, CancellationToken cancellationToken, IProgress<OperationProgress> progress, ProxyInfo proxyInfo, Uri catalogLocation, Dictionary<string, object> extendedParameters)
         {
-            throw new NotImplementedException();
+            return Service.Run(_ApplicationInfo, "Download", "DownloadUpdatesAsync", cancellationToken, operation => Service.Download(operation, updateComponents, catalogLocation));
         }
 
         public Task<ExtendedUpdatesApplyResult> ApplyUpdatesAsync(List<TorritixUpdatePackageInfo> updateComponents, CancellationToken cancellationToken, bool forceApply, IProgress<OperationProgress> progress, ProxyInfo proxyInfo, Uri catalogLocation, Dictionary<string, object> extendedParameters)
         {
-            throw new NotImplementedException();
+            return Service.Run(_ApplicationInfo, "Apply", "ApplyUpdatesAsync", cancellationToken, operation => Service.Apply(operation, updateComponents, catalogLocation));
         }
 
         public DateTime GetLastCheck()
