@@ -45,6 +45,7 @@ namespace Example
             {
                 Console.WriteLine($"Update found: {update.ReleaseId} {update.Name}");
             }
+            Console.WriteLine($"Last check for updates: {await BradburyOperations.GetLastCheckForUpdate("last-check", App)}");
 
             if (!BradburyOperations.DownloadUpdatesAsyncPrecheck("download", App, scan.PdkUpdates, null, catalog))
             {

@@ -1087,11 +1087,11 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
 
         /// <summary>
         /// Contains no await, so it runs synchronously and returns a completed task. The token
-        /// source is never used. The log line reuses the precheck operation name.
+        /// source is never used.
         /// </summary>
         public static async Task<DateTime> GetLastCheckForUpdate(string clientRequestID, Models.ApplicationInfo appinfo)
         {
-            _Logger.Info($"Started operation Operation Name = GetApplicableUpdatesDataAsyncPrecheck, Owner = {appinfo.Name}, Version = {appinfo.Version}");
+            _Logger.Info($"Started operation Operation Name = GetLastCheckForUpdate, Owner = {appinfo.Name}, Version = {appinfo.Version}");
 
             using (CancellationTokenSource tokenSource = new CancellationTokenSource())
             {
@@ -1280,7 +1280,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
         /// </summary>
         public static async Task CancelCurrentOperation(string clientRequestID, Models.ApplicationInfo appinfo)
         {
-            _Logger.Info($"Started operation Operation Name = GetApplicableUpdatesDataAsyncPrecheck, Owner = {appinfo.Name}, Version = {appinfo.Version}");
+            _Logger.Info($"Started operation Operation Name = CancelCurrentOperation, Owner = {appinfo.Name}, Version = {appinfo.Version}");
 
             using (CancellationTokenSource tokenSource = new CancellationTokenSource())
             {

@@ -152,14 +152,20 @@ namespace Torritix.Asimov.UpdateClient
             return Service.Run(_ApplicationInfo, "Apply", "ApplyUpdatesAsync", cancellationToken, operation => Service.Apply(operation, updateComponents, catalogLocation));
         }
 
+        /// <summary>
+        /// When the last scan completed; DateTime.MinValue before any scan.
+        /// </summary>
         public DateTime GetLastCheck()
         {
-            throw new NotImplementedException();
+            return Service.LastCheck;
         }
 
+        /// <summary>
+        /// Asks the service to cancel its running operation, whichever client started it.
+        /// </summary>
         public void CancelCurrentOperation()
         {
-            throw new NotImplementedException();
+            Service.Cancel();
         }
 
         public void Dispose()
