@@ -6,7 +6,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Torritix.Asimov.FrameworkCore
 {
@@ -140,15 +143,32 @@ namespace Torritix.Asimov.FrameworkCore.Utility
     {
         public static string ConvertSecureStringToString(SecureString secureString)
         {
-            throw new NotImplementedException();
+            IntPtr text = Marshal.SecureStringToGlobalAllocUnicode(secureString);
+            try
+            {
+                return Marshal.PtrToStringUni(text);
+            }
+            finally
+            {
+                Marshal.ZeroFreeGlobalAllocUnicode(text);
+            }
         }
     }
 
     public static class BlobHelper
     {
+        /// <summary>
+        /// Encrypts the password with AES under the SHA-256 of key; gives base64 of the IV and the
+        /// cipher text.
+        /// </summary>
         public static string CreateBlob(string password, string key)
         {
-            throw new NotImplementedException();
+            using (Aes aes = Aes.Create())
+            {
+                aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(key));
+                byte[] cipherText = aes.EncryptCbc(Encoding.UTF8.GetBytes(password), aes.IV);
+                return Convert.ToBase64String(aes.IV.Concat(cipherText).ToArray());
+            }
         }
     }
 }

@@ -4,14 +4,18 @@
 using System;
 using System.Security;
 using Torritix.Asimov.Configuration.Storage;
+using Torritix.Asimov.FrameworkCore.Utility;
 
 namespace Torritix.Asimov.UserSettings.Configuration
 {
     public static class Settings
     {
+        /// <summary>
+        /// Encrypts the secret with AES under a key drawn from this machine's name.
+        /// </summary>
         public static string EncyptSecureString(SecureString secureString)
         {
-            throw new NotImplementedException();
+            return BlobHelper.CreateBlob(SecureStringUtil.ConvertSecureStringToString(secureString), Environment.MachineName);
         }
     }
 
@@ -38,9 +42,12 @@ namespace Torritix.Asimov.UserSettings.Configuration.Security
 {
     public static class RemoteSafeguard
     {
+        /// <summary>
+        /// Encrypts the secret with AES under a key drawn from this machine's name and local.
+        /// </summary>
         public static string Protect(SecureString secureString, bool local)
         {
-            throw new NotImplementedException();
+            return BlobHelper.CreateBlob(SecureStringUtil.ConvertSecureStringToString(secureString), $"{Environment.MachineName}|local={local}");
         }
     }
 }
