@@ -76,8 +76,9 @@ namespace Torritix.Asimov.ServiceShell
                 {
                     throw new InvalidOperationException("An instance of the service is already running.");
                 }
+                Change(ServiceStates.Starting, ServiceControllerStatus.StartPending);
             }
-            SetState(ServiceStates.Starting, ServiceControllerStatus.StartPending);
+            Raise(ServiceStates.Starting);
             SetState(ServiceStates.Available, ServiceControllerStatus.Running);
         }
 
@@ -95,8 +96,9 @@ namespace Torritix.Asimov.ServiceShell
                     throw new InvalidOperationException("The service has not been started.");
                 }
                 idle = _Running == null;
+                Change(ServiceStates.Stopping, ServiceControllerStatus.StopPending);
             }
-            SetState(ServiceStates.Stopping, ServiceControllerStatus.StopPending);
+            Raise(ServiceStates.Stopping);
             if (idle)
             {
                 SetState(ServiceStates.Stopped, ServiceControllerStatus.Stopped);
@@ -143,7 +145,7 @@ namespace Torritix.Asimov.ServiceShell
                         throw new ServiceBlockedException($"The service is blocked. CurrentServiceState: {_State}");
                 }
                 _Running = operation;
-                _State = ServiceStates.Busy;
+                Change(ServiceStates.Busy, ServiceControllerStatus.Running);
                 BusyStateInfo = $"Owner = {owner?.Name}, Version = {owner?.Version}, Operation = {name}";
                 Progress = new OperationProgressChangedEventArgs { OperationCategory = category, OperationId = operation.Id, OperationName = name };
             }
@@ -309,35 +311,41 @@ namespace Torritix.Asimov.ServiceShell
             }
         }
 
+        /// <summary>
+        /// Back to Available, or to Stopped when a stop was asked for while the operation ran.
+        /// </summary>
         private static void End()
         {
-            bool stopping;
+            ServiceStates state;
             lock (_Gate)
             {
                 _Running = null;
-                stopping = _Status == ServiceControllerStatus.StopPending;
                 BusyStateInfo = string.Empty;
                 Progress = new OperationProgressChangedEventArgs();
+                bool stopping = _Status == ServiceControllerStatus.StopPending;
+                state = stopping ? ServiceStates.Stopped : ServiceStates.Available;
+                Change(state, stopping ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running);
             }
-            if (stopping)
-            {
-                SetState(ServiceStates.Stopped, ServiceControllerStatus.Stopped);
-            }
-            else
-            {
-                SetState(ServiceStates.Available, ServiceControllerStatus.Running);
-            }
+            Raise(state);
         }
 
         private static void SetState(ServiceStates state, ServiceControllerStatus status)
         {
             lock (_Gate)
             {
-                _State = state;
-                _Status = status;
-                Monitor.PulseAll(_Gate);
+                Change(state, status);
             }
             Raise(state);
+        }
+
+        /// <summary>
+        /// Called under the lock; the caller raises the state's events once it has let go.
+        /// </summary>
+        private static void Change(ServiceStates state, ServiceControllerStatus status)
+        {
+            _State = state;
+            _Status = status;
+            Monitor.PulseAll(_Gate);
         }
 
         private static void Raise(ServiceStates state)
