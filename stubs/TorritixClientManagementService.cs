@@ -255,7 +255,8 @@ namespace Torritix.Asimov.ServiceShell
                 .Select(file => file == null ? null : Path.Combine(Path.GetDirectoryName(catalogLocation.LocalPath), file))
                 .Select(source => source != null && File.Exists(source) ? source : null)
                 .ToList();
-            long totalBytes = sources.Where(source => source != null).Sum(source => new FileInfo(source).Length);
+            long[] sizes = sources.Select(source => source == null ? 0 : new FileInfo(source).Length).ToArray();
+            long totalBytes = sizes.Sum();
             string downloads = Directory.CreateDirectory(Path.Combine(FilePathUtility.Home, "Downloads")).FullName;
             List<int> codes = new List<int>();
             long bytesDownloaded = 0;
@@ -272,7 +273,7 @@ namespace Torritix.Asimov.ServiceShell
                     {
                         File.Copy(sources[i], target, true);
                     }
-                    bytesDownloaded += new FileInfo(sources[i]).Length;
+                    bytesDownloaded += sizes[i];
                     code = 0;
                 }
                 codes.Add(code);
