@@ -1333,7 +1333,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
         /// <summary>
         /// Writes one info line describing the request. Proxy credentials are logged only as "Proxy
         /// = true", never their contents. Extended parameters are logged through each value's
-        /// ToString.
+        /// ToString, except password entries, whose values are masked.
         /// </summary>
         private static void LogParameters(String clientRequestID,
                                 List<TorritixUpdatePackageInfo> updateComponents = null,
@@ -1358,7 +1358,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 sbParam.Append(", ExtendedParameters = {");
                 foreach (var item in extendedParameters)
                 {
-                    sbParam.Append("{" + item.Key + "," + item.Value?.ToString() + "}");
+                    sbParam.Append("{" + item.Key + "," + (item.Key.Contains("PASSWORD") ? "****" : item.Value?.ToString()) + "}");
                 }
                 sbParam.Append("},");
             }

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security;
@@ -66,6 +68,23 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy.Tests
 
             Assert.Single(result.PdkUpdates);
             Assert.Equal("SYSTEM_BIOSPASSWORD", Assert.Single(extendedParameters).Key);
+        }
+
+        [Fact]
+        public async Task ScanLogsItsParametersWithoutThePasswordValues()
+        {
+            Machine.Reset();
+            var catalog = Machine.WriteCatalog("BIOS");
+            string requestId = Guid.NewGuid().ToString("N");
+            string key = Guid.NewGuid().ToString("N");
+            var extendedParameters = new Dictionary<string, object> { ["BIOS_PASSWORD_BLOB_SECURESTRING"] = Secure("blob-secret"), ["BIOS_PASSWORD_ENCRYPTION_KEY"] = key };
+            Assert.True(BradburyOperations.GetApplicableUpdatesDataAsyncPrecheck(requestId, Machine.App, null, catalog, extendedParameters));
+
+            await BradburyOperations.GetApplicableUpdatesDataAsync(requestId, Machine.App, null, catalog, extendedParameters);
+
+            string line = File.ReadLines(BradburySubAgentLogger.DcfLogPathName).Single(l => l.Contains("clientRequestID = " + requestId));
+            Assert.Contains("{BIOS_PASSWORD_ENCRYPTION_KEY,", line);
+            Assert.DoesNotContain(key, line);
         }
     }
 }
