@@ -84,9 +84,12 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy.Service
                     {
                         _Logger.Error(string.Format("[ThreadId #{0}] Service didn't start within the specified timeout: {1}", Thread.CurrentThread.ManagedThreadId, ex));
                     }
-                    // Set on both outcomes, so the Wait below always returns once the watcher
-                    // finishes.
-                    statusReady.Set();
+                    finally
+                    {
+                        // Set on every outcome, including any other exception, so the Wait below
+                        // always returns once the watcher finishes.
+                        statusReady.Set();
+                    }
                 }, TaskCreationOptions.LongRunning);
                 
                 try
