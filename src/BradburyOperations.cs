@@ -147,8 +147,8 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             OperationProgressChangedEventArgs operationProgressChangedEventArgs = new OperationProgressChangedEventArgs();
             operationProgressChangedEventArgs.ClientRequestID = clientRequestID;
 
-            // The owner is recorded up front. GetProgress then keeps this name instead of parsing
-            // one out of BusyStateInfo.
+            // The owner is recorded up front. GetProgress keeps this name only when BusyStateInfo
+            // names no owner of a running operation.
             operationProgressChangedEventArgs.OperationInfo = new OperationInfo()
             {
                 Owner = appInfo?.Name
@@ -1157,11 +1157,12 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             operationProgressChangedEventArgs.ClientRequestID = clientRequestID;
 
             // Captures the text between "Owner =" and the next comma. For example, "Owner = App
-            // One, Version = 2" yields "App One". With no match the owner becomes an empty string.
+            // One, Version = 2" yields "App One". With no match the result is an empty string.
             Regex regex = new Regex(@"(?<=Owner\s*=\s*)[a-zA-Z0-9\s*]{0,}(?=,)", RegexOptions.IgnoreCase);
-            // The regex is used only when no owner has been recorded yet. An owner set earlier by
-            // a precheck or a progress tick takes precedence.
-            var _OwnerName = operationProgressChangedEventArgs.OperationInfo?.Owner ?? regex.Match(_monitor.BusyStateInfo).ToString().Trim();
+            // The owner of the running operation comes from BusyStateInfo. An owner set earlier by
+            // a precheck or a progress tick is kept only when BusyStateInfo names none.
+            var _OwnerName = regex.Match(_monitor.BusyStateInfo).ToString().Trim();
+            _OwnerName = _OwnerName.Length > 0 ? _OwnerName : operationProgressChangedEventArgs.OperationInfo?.Owner ?? _OwnerName;
             operationProgressChangedEventArgs.DriverInstallationInfo = new DriverInstallationInfo()
             {
                 BytesDownloaded = _monitor.ProgressBytesDownlaoded,
