@@ -58,8 +58,8 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
         private static ServiceStateMonitor _monitor = StateMonitorFactory.CreateClientInstance();
         /// <summary>
         /// Token source of the operation in flight, or null when idle. MonitorStateChangedEvent
-        /// cancels it when the service stops. Each operation resets it to null in its finally
-        /// block.
+        /// cancels it when the service stops. Each operation resets it to null before its using
+        /// block disposes it.
         /// </summary>
         private static CancellationTokenSource CancellationTokenSource = null;
         /// <summary>
@@ -335,6 +335,10 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                         // disposed while the token is still valid.
                         if (updateClient != null)
                             updateClient.Dispose();
+
+                        // Cleared before the using block disposes the source, so a later stop
+                        // event finds null instead of a disposed source.
+                        CancellationTokenSource = null;
                     }
                 }
 
@@ -461,19 +465,14 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             finally
             {
                 // Raised in finally so the caller always gets one final event, carrying either the
-                // result or an ErrorInfo. It is raised before unsubscribing here; apply and
-                // download unsubscribe first.
+                // result or an ErrorInfo. As in apply and download, the handlers are unsubscribed
+                // first, so no late progress tick can follow the final response.
+                _monitor.StateChangedEvent -= MonitorStateChangedEvent;
+                _monitor.ProgressChangedEvent -= progressChangedHandler;
                 lock (_ProgressEventLock)
                 {
                     _RaiseProgressChangedEventProxy?.Invoke(null, operationProgressChangedEventArgs);
                 }
-
-                _monitor.StateChangedEvent -= MonitorStateChangedEvent;
-                _monitor.ProgressChangedEvent -= progressChangedHandler;
-
-                // Cleared only after the token source's using block has disposed it, so a later
-                // stop event finds null instead of a disposed source.
-                CancellationTokenSource = null;
             }
 
             // Null unless the scan completed and the model was built.
@@ -650,6 +649,10 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     {
                         if (updateClient != null)
                             updateClient.Dispose();
+
+                        // Cleared before the using block disposes the source, so a later stop
+                        // event finds null instead of a disposed source.
+                        CancellationTokenSource = null;
                     }
                 }
 
@@ -779,9 +782,6 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 {
                     _RaiseProgressChangedEventProxy?.Invoke(null, operationProgressChangedEventArgs);
                 }
-
-                // Cleared after the using block has disposed the source.
-                CancellationTokenSource = null;
             }
 
             return UpdatesApplyResultsModel;
@@ -951,6 +951,10 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     {
                         if (updateClient != null)
                             updateClient.Dispose();
+
+                        // Cleared before the using block disposes the source, so a later stop
+                        // event finds null instead of a disposed source.
+                        CancellationTokenSource = null;
                     }
                 }
 
@@ -1078,8 +1082,6 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 {
                     _RaiseProgressChangedEventProxy?.Invoke(null, operationProgressChangedEventArgs);
                 }
-
-                CancellationTokenSource = null;
             }
 
             return UpdatesDownloadResultModel;
