@@ -166,7 +166,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 {
                     // ArgumentException is reported as recoverable in the catch block, so the
                     // caller can fix the input and retry.
-                    throw new ArgumentException($"Incorrect input for app info or client request ID.");
+                    throw new ArgumentException(Constants.InvalidInputMessage);
                 }
 
                 // Throws when the service is missing or disabled. The generic catch turns that
@@ -178,7 +178,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 // that matches.
                 if (ServiceStateMonitor.IsRebootNeeded(_monitor.CurrentServiceState))
                 {
-                    throw new RebootPendingException($"A reboot is pending to apply the previous update. CurrentServiceState: {_monitor.CurrentServiceState} Owner: {appInfo.Name} Version: {appInfo.Version}");
+                    throw new RebootPendingException($"{Constants.RebootPendingMessage} CurrentServiceState: {_monitor.CurrentServiceState} Owner: {appInfo.Name} Version: {appInfo.Version}");
                 }
 
                 // Self and chained updates are tested before the generic IsBlocked check, so they
@@ -188,13 +188,13 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     // Fills the event args with the monitor's current progress as a side effect.
                     // The text is added to the exception message.
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    throw new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying self update.", _monitor.CurrentServiceState, operationProgressDetails));
+                    throw new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                 }
 
                 if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    throw new ChainedUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying chained update.", _monitor.CurrentServiceState, operationProgressDetails));
+                    throw new ChainedUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ChainedUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                 }
 
                 // Covers the remaining blocked states. The message reports state, owner and
@@ -202,7 +202,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 if (_monitor.IsBlocked)
                 {
                     throw new ServiceBlockedException(
-                        string.Concat($"Service is blocked for OOBE or Starting or Stopping or ShuttingDown.",
+                        string.Concat(Constants.ServiceBlockedMessage,
                                     $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                     $" Owner: {appInfo.Name}",
                                     $" Version: {appInfo.Version}"));
@@ -213,7 +213,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 if (_monitor.IsBusy)
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    throw new ServiceBusyException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service currently busy.", _monitor.CurrentServiceState, operationProgressDetails));
+                    throw new ServiceBusyException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails));
                 }
 
                 // Not available and not busy or blocked: the precheck fails quietly, with no
@@ -347,7 +347,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             {
                 // Cancellation is reported as recoverable with a fixed message, so the caller may
                 // retry.
-                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, "The request was cancelled.", true);
+                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.CancelMessage, true);
             }
             catch (AggregateException ex)
             {
@@ -355,12 +355,12 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 // not reported.
                 if (ex.InnerException is UpdateOperationCancellationException)
                 {
-                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, "The request was cancelled.", true);
+                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.CancelMessage, true);
                 }
                 else if (ex.InnerException is ServiceBusyException)
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service currently busy.", _monitor.CurrentServiceState, operationProgressDetails);
+                    string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
                     setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, operationResult);
                 }
                 else if (ex.InnerException is ServiceBlockedException)
@@ -371,12 +371,12 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                     if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                     {
-                        SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying self update.", _monitor.CurrentServiceState, operationProgressDetails));
+                        SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                         setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, e, e.Message);
                     }
                     else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                     {
-                        ChainedUpdateException e = new ChainedUpdateException(string.Concat($"Service is blocked for applying chained update.",
+                        ChainedUpdateException e = new ChainedUpdateException(string.Concat(Constants.ChainedUpdateMessage,
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
@@ -387,7 +387,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     else
                     {
                         ServiceBlockedException e = new ServiceBlockedException(
-                       string.Concat($"Service is blocked for OOBE or Starting or Stopping or ShuttingDown.",
+                       string.Concat(Constants.ServiceBlockedMessage,
                                                         $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" Owner: {appInfo.Name}",
                                                         $" Version: {appInfo.Version}"));
@@ -404,7 +404,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 {
                     // A fixed message is used, so the inner exception's text appears only in the
                     // log.
-                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, "Service is disabled");
+                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.ServiceDisabledMessage);
                 }
                 else
                 {
@@ -417,12 +417,12 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                 {
-                    SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying self update.", _monitor.CurrentServiceState, operationProgressDetails));
+                    SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                     setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, e, e.Message);
                 }
                 else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                 {
-                    ChainedUpdateException e = new ChainedUpdateException(string.Concat($"Service is blocked for applying chained update.",
+                    ChainedUpdateException e = new ChainedUpdateException(string.Concat(Constants.ChainedUpdateMessage,
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
@@ -433,7 +433,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 else
                 {
                     ServiceBlockedException e = new ServiceBlockedException(
-                   string.Concat($"Service is blocked for OOBE or Starting or Stopping or ShuttingDown.",
+                   string.Concat(Constants.ServiceBlockedMessage,
                                                     $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                     $" Owner: {appInfo.Name}",
                                                     $" Version: {appInfo.Version}"));
@@ -445,7 +445,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             catch (ServiceBusyException ex)
             {
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service currently busy.", _monitor.CurrentServiceState, operationProgressDetails);
+                string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
                 setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, operationResult);
             }
             catch (RebootPendingException ex)
@@ -454,13 +454,13 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             }
             catch (ServiceDisabledException ex)
             {
-                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, "Service is disabled");
+                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.ServiceDisabledMessage);
             }
             catch (Exception ex)
             {
                 // Last-resort handler. The caller sees a generic message, while the exception
                 // itself is written to the log.
-                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, "The request failed to complete.");
+                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.FailureMessage);
             }
             finally
             {
@@ -508,37 +508,37 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 // precheck.
                 if (string.IsNullOrEmpty(clientRequestID) || appInfo == null || string.IsNullOrWhiteSpace(appInfo.Name))
                 {
-                    throw new ArgumentException($"Incorrect input for app info or client request ID.");
+                    throw new ArgumentException(Constants.InvalidInputMessage);
                 }
 
                 // An empty or null list is reported as a recoverable ArgumentException.
                 if (updateComponents == null || updateComponents.Count <= 0)
                 {
-                    throw new ArgumentException($"There are no updates to be processed.");
+                    throw new ArgumentException(Constants.NoUpdatesMessage);
                 }
                 ServiceManager.CheckServiceAvailability();
 
                 if (ServiceStateMonitor.IsRebootNeeded(_monitor.CurrentServiceState))
                 {
-                    throw new RebootPendingException($"A reboot is pending to apply the previous update. CurrentServiceState: {_monitor.CurrentServiceState} Owner: {appInfo.Name} Version: {appInfo.Version}");
+                    throw new RebootPendingException($"{Constants.RebootPendingMessage} CurrentServiceState: {_monitor.CurrentServiceState} Owner: {appInfo.Name} Version: {appInfo.Version}");
                 }
 
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    throw new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying self update.", _monitor.CurrentServiceState, operationProgressDetails));
+                    throw new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                 }
 
                 if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    throw new ChainedUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying chained update.", _monitor.CurrentServiceState, operationProgressDetails));
+                    throw new ChainedUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ChainedUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                 }
 
                 if (_monitor.IsBlocked)
                 {
                     throw new ServiceBlockedException(
-                        string.Concat($"Service is blocked for OOBE or Starting or Stopping or ShuttingDown.",
+                        string.Concat(Constants.ServiceBlockedMessage,
                                     $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                     $" Owner: {appInfo.Name}",
                                     $" Version: {appInfo.Version}"));
@@ -547,7 +547,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 if (_monitor.IsBusy)
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    throw new ServiceBusyException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service currently busy.", _monitor.CurrentServiceState, operationProgressDetails));
+                    throw new ServiceBusyException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails));
                 }
 
                 // Not available and not busy or blocked: returns false with no event raised.
@@ -659,18 +659,18 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             }
             catch (UpdateOperationCancellationException ex)
             {
-                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, "The request was cancelled.", true);
+                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.CancelMessage, true);
             }
             catch (AggregateException ex)
             {
                 if (ex.InnerException is UpdateOperationCancellationException)
                 {
-                    setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, "The request was cancelled.", true);
+                    setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.CancelMessage, true);
                 }
                 else if (ex.InnerException is ServiceBusyException)
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service currently busy.", _monitor.CurrentServiceState, operationProgressDetails);
+                    string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
                     setErrorInfo("ApplyUpdatesAsync",
                                                     operationProgressChangedEventArgs,
                                                     appInfo, ex.InnerException, operationResult);
@@ -680,14 +680,14 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                     if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                     {
-                        SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying self update.", _monitor.CurrentServiceState, operationProgressDetails));
+                        SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                         setErrorInfo("ApplyUpdatesAsync",
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
                     else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                     {
-                        ChainedUpdateException e = new ChainedUpdateException(string.Concat($"Service is blocked for applying chained update.",
+                        ChainedUpdateException e = new ChainedUpdateException(string.Concat(Constants.ChainedUpdateMessage,
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
@@ -698,7 +698,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     else
                     {
                         ServiceBlockedException e = new ServiceBlockedException(
-                       string.Concat($"Service is blocked for OOBE or Starting or Stopping or ShuttingDown.",
+                       string.Concat(Constants.ServiceBlockedMessage,
                                                         $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" Owner: {appInfo.Name}",
                                                         $" Version: {appInfo.Version}"));
@@ -715,7 +715,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 }
                 else if (ex.InnerException is ServiceDisabledException)
                 {
-                    setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, "Service is disabled");
+                    setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.ServiceDisabledMessage);
                 }
                 else
                 {
@@ -729,12 +729,12 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                 {
-                    SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying self update.", _monitor.CurrentServiceState, operationProgressDetails));
+                    SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                     setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, e, e.Message);
                 }
                 else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                 {
-                    ChainedUpdateException e = new ChainedUpdateException(string.Concat($"Service is blocked for applying chained update.",
+                    ChainedUpdateException e = new ChainedUpdateException(string.Concat(Constants.ChainedUpdateMessage,
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
@@ -745,7 +745,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 else
                 {
                     ServiceBlockedException e = new ServiceBlockedException(
-                   string.Concat($"Service is blocked for OOBE or Starting or Stopping or ShuttingDown.",
+                   string.Concat(Constants.ServiceBlockedMessage,
                                                     $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                     $" Owner: {appInfo.Name}",
                                                     $" Version: {appInfo.Version}"));
@@ -757,7 +757,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             catch (ServiceBusyException ex)
             {
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service currently busy.", _monitor.CurrentServiceState, operationProgressDetails);
+                string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
                 setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, operationResult);
             }
             catch (RebootPendingException ex)
@@ -766,11 +766,11 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             }
             catch (ServiceDisabledException ex)
             {
-                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, "Service is disabled");
+                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.ServiceDisabledMessage);
             }
             catch (Exception ex)
             {
-                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, "The request failed to complete.");
+                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.FailureMessage);
             }
             finally
             {
@@ -816,37 +816,37 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             {
                 if (string.IsNullOrEmpty(clientRequestID) || appInfo == null || string.IsNullOrWhiteSpace(appInfo.Name))
                 {
-                    throw new ArgumentException($"Incorrect input for app info or client request ID.");
+                    throw new ArgumentException(Constants.InvalidInputMessage);
                 }
 
                 if (updateComponents == null || updateComponents.Count <= 0)
                 {
-                    throw new ArgumentException($"There are no updates to be processed.");
+                    throw new ArgumentException(Constants.NoUpdatesMessage);
                 }
 
                 ServiceManager.CheckServiceAvailability();
 
                 if (ServiceStateMonitor.IsRebootNeeded(_monitor.CurrentServiceState))
                 {
-                    throw new RebootPendingException($"A reboot is pending to apply the previous update. CurrentServiceState: {_monitor.CurrentServiceState} Owner: {appInfo.Name} Version: {appInfo.Version}");
+                    throw new RebootPendingException($"{Constants.RebootPendingMessage} CurrentServiceState: {_monitor.CurrentServiceState} Owner: {appInfo.Name} Version: {appInfo.Version}");
                 }
 
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    throw new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying self update.", _monitor.CurrentServiceState, operationProgressDetails));
+                    throw new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                 }
 
                 if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    throw new ChainedUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying chained update.", _monitor.CurrentServiceState, operationProgressDetails));
+                    throw new ChainedUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ChainedUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                 }
 
                 if (_monitor.IsBlocked)
                 {
                     throw new ServiceBlockedException(
-                        string.Concat($"Service is blocked for OOBE or Starting or Stopping or ShuttingDown.",
+                        string.Concat(Constants.ServiceBlockedMessage,
                                     $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                     $" Owner: {appInfo.Name}",
                                     $" Version: {appInfo.Version}"));
@@ -855,7 +855,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 if (_monitor.IsBusy)
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    throw new ServiceBusyException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service currently busy.", _monitor.CurrentServiceState, operationProgressDetails));
+                    throw new ServiceBusyException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails));
                 }
 
                 // Not available and not busy or blocked: returns false with no event raised.
@@ -962,18 +962,18 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             }
             catch (UpdateOperationCancellationException ex)
             {
-                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, "The request was cancelled.", true);
+                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.CancelMessage, true);
             }
             catch (AggregateException ex)
             {
                 if (ex.InnerException is UpdateOperationCancellationException)
                 {
-                    setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, "The request was cancelled.", true);
+                    setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.CancelMessage, true);
                 }
                 else if (ex.InnerException is ServiceBusyException)
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                    string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service currently busy.", _monitor.CurrentServiceState, operationProgressDetails);
+                    string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
                     setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, operationResult);
                 }
                 else if (ex.InnerException is ServiceBlockedException)
@@ -981,14 +981,14 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                     if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                     {
-                        SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying self update.", _monitor.CurrentServiceState, operationProgressDetails));
+                        SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                         setErrorInfo("DownloadUpdatesAsync",
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
                     else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                     {
-                        ChainedUpdateException e = new ChainedUpdateException(string.Concat($"Service is blocked for applying chained update.",
+                        ChainedUpdateException e = new ChainedUpdateException(string.Concat(Constants.ChainedUpdateMessage,
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
@@ -999,7 +999,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     else
                     {
                         ServiceBlockedException e = new ServiceBlockedException(
-                       string.Concat($"Service is blocked for OOBE or Starting or Stopping or ShuttingDown.",
+                       string.Concat(Constants.ServiceBlockedMessage,
                                                         $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" Owner: {appInfo.Name}",
                                                         $" Version: {appInfo.Version}"));
@@ -1016,7 +1016,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 }
                 else if (ex.InnerException is ServiceDisabledException)
                 {
-                    setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, "Service is disabled");
+                    setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.ServiceDisabledMessage);
                 }
                 else
                 {
@@ -1028,7 +1028,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             catch (ServiceBusyException ex)
             {
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
-                string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service currently busy.", _monitor.CurrentServiceState, operationProgressDetails);
+                string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
                 setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, operationResult);
             }
             catch (Torritix.Asimov.FrameworkCore.ServiceBlockedException)
@@ -1036,12 +1036,12 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                 {
-                    SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", "Service is blocked for applying self update.", _monitor.CurrentServiceState, operationProgressDetails));
+                    SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
                     setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, e, e.Message);
                 }
                 else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                 {
-                    ChainedUpdateException e = new ChainedUpdateException(string.Concat($"Service is blocked for applying chained update.",
+                    ChainedUpdateException e = new ChainedUpdateException(string.Concat(Constants.ChainedUpdateMessage,
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
@@ -1052,7 +1052,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 else
                 {
                     ServiceBlockedException e = new ServiceBlockedException(
-                   string.Concat($"Service is blocked for OOBE or Starting or Stopping or ShuttingDown.",
+                   string.Concat(Constants.ServiceBlockedMessage,
                                                     $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                     $" Owner: {appInfo.Name}",
                                                     $" Version: {appInfo.Version}"));
@@ -1067,11 +1067,11 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             }
             catch (ServiceDisabledException ex)
             {
-                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, "Service is disabled");
+                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.ServiceDisabledMessage);
             }
             catch (Exception ex)
             {
-                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, "The request failed to complete.");
+                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.FailureMessage);
             }
             finally
             {
