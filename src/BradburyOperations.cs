@@ -231,11 +231,11 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 // setErrorInfo with isRecoverable left false.
                 if (ex is ArgumentException)
                 {
-                    setErrorInfo("GetApplicableUpdatesDataAsyncPrecheck", operationProgressChangedEventArgs, appInfo, ex, ex.Message, true);
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsyncPrecheck, operationProgressChangedEventArgs, appInfo, ex, ex.Message, true);
                 }
                 else
                 {
-                    setErrorInfo("GetApplicableUpdatesDataAsyncPrecheck", operationProgressChangedEventArgs, appInfo, ex, ex.Message);
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsyncPrecheck, operationProgressChangedEventArgs, appInfo, ex, ex.Message);
                 }
 
                 isPrecheckSuccessful = false;
@@ -347,7 +347,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             {
                 // Cancellation is reported as recoverable with a fixed message, so the caller may
                 // retry.
-                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.CancelMessage, true);
+                setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex, Constants.CancelMessage, true);
             }
             catch (AggregateException ex)
             {
@@ -355,13 +355,13 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 // not reported.
                 if (ex.InnerException is UpdateOperationCancellationException)
                 {
-                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.CancelMessage, true);
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.CancelMessage, true);
                 }
                 else if (ex.InnerException is ServiceBusyException)
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                     string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
-                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, operationResult);
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, operationResult);
                 }
                 else if (ex.InnerException is ServiceBlockedException)
                 {
@@ -372,7 +372,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                     {
                         SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
-                        setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, e, e.Message);
+                        setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, e, e.Message);
                     }
                     else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                     {
@@ -380,7 +380,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
-                        setErrorInfo("GetApplicableUpdatesDataAsync",
+                        setErrorInfo(Constants.GetApplicableUpdatesDataAsync,
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
@@ -391,24 +391,24 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                         $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" Owner: {appInfo.Name}",
                                                         $" Version: {appInfo.Version}"));
-                        setErrorInfo("GetApplicableUpdatesDataAsync",
+                        setErrorInfo(Constants.GetApplicableUpdatesDataAsync,
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
                 }
                 else if (ex.InnerException is RebootPendingException)
                 {
-                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, ex.InnerException.Message);
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, ex.InnerException.Message);
                 }
                 else if (ex.InnerException is ServiceDisabledException)
                 {
                     // A fixed message is used, so the inner exception's text appears only in the
                     // log.
-                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.ServiceDisabledMessage);
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.ServiceDisabledMessage);
                 }
                 else
                 {
-                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, ex.InnerException.Message);
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, ex.InnerException.Message);
                 }
 
             }
@@ -418,7 +418,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                 {
                     SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
-                    setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, e, e.Message);
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, e, e.Message);
                 }
                 else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                 {
@@ -426,7 +426,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
-                    setErrorInfo("GetApplicableUpdatesDataAsync",
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, e, e.Message);
                 }
@@ -437,7 +437,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                     $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                     $" Owner: {appInfo.Name}",
                                                     $" Version: {appInfo.Version}"));
-                    setErrorInfo("GetApplicableUpdatesDataAsync",
+                    setErrorInfo(Constants.GetApplicableUpdatesDataAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, e, e.Message);
                 }
@@ -446,21 +446,21 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             {
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                 string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
-                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, operationResult);
+                setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex, operationResult);
             }
             catch (RebootPendingException ex)
             {
-                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, ex.Message);
+                setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex, ex.Message);
             }
             catch (ServiceDisabledException ex)
             {
-                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.ServiceDisabledMessage);
+                setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex, Constants.ServiceDisabledMessage);
             }
             catch (Exception ex)
             {
                 // Last-resort handler. The caller sees a generic message, while the exception
                 // itself is written to the log.
-                setErrorInfo("GetApplicableUpdatesDataAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.FailureMessage);
+                setErrorInfo(Constants.GetApplicableUpdatesDataAsync, operationProgressChangedEventArgs, appInfo, ex, Constants.FailureMessage);
             }
             finally
             {
@@ -563,11 +563,11 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             {
                 if (ex is ArgumentException)
                 {
-                    setErrorInfo("ApplyUpdatesAsyncPrecheck", operationProgressChangedEventArgs, appInfo, ex, ex.Message, true);
+                    setErrorInfo(Constants.ApplyUpdatesAsyncPrecheck, operationProgressChangedEventArgs, appInfo, ex, ex.Message, true);
                 }
                 else
                 {
-                    setErrorInfo("ApplyUpdatesAsyncPrecheck", operationProgressChangedEventArgs, appInfo, ex, ex.Message);
+                    setErrorInfo(Constants.ApplyUpdatesAsyncPrecheck, operationProgressChangedEventArgs, appInfo, ex, ex.Message);
                 }
 
                 isPrecheckSuccessful = false;
@@ -659,19 +659,19 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             }
             catch (UpdateOperationCancellationException ex)
             {
-                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.CancelMessage, true);
+                setErrorInfo(Constants.ApplyUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, Constants.CancelMessage, true);
             }
             catch (AggregateException ex)
             {
                 if (ex.InnerException is UpdateOperationCancellationException)
                 {
-                    setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.CancelMessage, true);
+                    setErrorInfo(Constants.ApplyUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.CancelMessage, true);
                 }
                 else if (ex.InnerException is ServiceBusyException)
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                     string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
-                    setErrorInfo("ApplyUpdatesAsync",
+                    setErrorInfo(Constants.ApplyUpdatesAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, ex.InnerException, operationResult);
                 }
@@ -681,7 +681,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                     {
                         SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
-                        setErrorInfo("ApplyUpdatesAsync",
+                        setErrorInfo(Constants.ApplyUpdatesAsync,
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
@@ -691,7 +691,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
-                        setErrorInfo("ApplyUpdatesAsync",
+                        setErrorInfo(Constants.ApplyUpdatesAsync,
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
@@ -702,24 +702,24 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                         $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" Owner: {appInfo.Name}",
                                                         $" Version: {appInfo.Version}"));
-                        setErrorInfo("ApplyUpdatesAsync",
+                        setErrorInfo(Constants.ApplyUpdatesAsync,
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
                 }
                 else if (ex.InnerException is RebootPendingException)
                 {
-                    setErrorInfo("ApplyUpdatesAsync",
+                    setErrorInfo(Constants.ApplyUpdatesAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, ex.InnerException, ex.InnerException.Message);
                 }
                 else if (ex.InnerException is ServiceDisabledException)
                 {
-                    setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.ServiceDisabledMessage);
+                    setErrorInfo(Constants.ApplyUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.ServiceDisabledMessage);
                 }
                 else
                 {
-                    setErrorInfo("ApplyUpdatesAsync",
+                    setErrorInfo(Constants.ApplyUpdatesAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, ex.InnerException, ex.InnerException.Message);
                 }
@@ -730,7 +730,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                 {
                     SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
-                    setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, e, e.Message);
+                    setErrorInfo(Constants.ApplyUpdatesAsync, operationProgressChangedEventArgs, appInfo, e, e.Message);
                 }
                 else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                 {
@@ -738,7 +738,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
-                    setErrorInfo("ApplyUpdatesAsync",
+                    setErrorInfo(Constants.ApplyUpdatesAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, e, e.Message);
                 }
@@ -749,7 +749,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                     $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                     $" Owner: {appInfo.Name}",
                                                     $" Version: {appInfo.Version}"));
-                    setErrorInfo("ApplyUpdatesAsync",
+                    setErrorInfo(Constants.ApplyUpdatesAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, e, e.Message);
                 }
@@ -758,19 +758,19 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             {
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                 string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
-                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, operationResult);
+                setErrorInfo(Constants.ApplyUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, operationResult);
             }
             catch (RebootPendingException ex)
             {
-                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, ex.Message);
+                setErrorInfo(Constants.ApplyUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, ex.Message);
             }
             catch (ServiceDisabledException ex)
             {
-                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.ServiceDisabledMessage);
+                setErrorInfo(Constants.ApplyUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, Constants.ServiceDisabledMessage);
             }
             catch (Exception ex)
             {
-                setErrorInfo("ApplyUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.FailureMessage);
+                setErrorInfo(Constants.ApplyUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, Constants.FailureMessage);
             }
             finally
             {
@@ -870,11 +870,11 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             {
                 if (ex is ArgumentException)
                 {
-                    setErrorInfo("DownloadUpdatesAsyncPrecheck", operationProgressChangedEventArgs, appInfo, ex, ex.Message, true);
+                    setErrorInfo(Constants.DownloadUpdatesAsyncPrecheck, operationProgressChangedEventArgs, appInfo, ex, ex.Message, true);
                 }
                 else
                 {
-                    setErrorInfo("DownloadUpdatesAsyncPrecheck", operationProgressChangedEventArgs, appInfo, ex, ex.Message);
+                    setErrorInfo(Constants.DownloadUpdatesAsyncPrecheck, operationProgressChangedEventArgs, appInfo, ex, ex.Message);
                 }
 
                 isPrecheckSuccessful = false;
@@ -962,19 +962,19 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             }
             catch (UpdateOperationCancellationException ex)
             {
-                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.CancelMessage, true);
+                setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, Constants.CancelMessage, true);
             }
             catch (AggregateException ex)
             {
                 if (ex.InnerException is UpdateOperationCancellationException)
                 {
-                    setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.CancelMessage, true);
+                    setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.CancelMessage, true);
                 }
                 else if (ex.InnerException is ServiceBusyException)
                 {
                     string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                     string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
-                    setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, operationResult);
+                    setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, operationResult);
                 }
                 else if (ex.InnerException is ServiceBlockedException)
                 {
@@ -982,7 +982,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                     {
                         SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
-                        setErrorInfo("DownloadUpdatesAsync",
+                        setErrorInfo(Constants.DownloadUpdatesAsync,
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
@@ -992,7 +992,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
-                        setErrorInfo("DownloadUpdatesAsync",
+                        setErrorInfo(Constants.DownloadUpdatesAsync,
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
@@ -1003,24 +1003,24 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                         $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" Owner: {appInfo.Name}",
                                                         $" Version: {appInfo.Version}"));
-                        setErrorInfo("DownloadUpdatesAsync",
+                        setErrorInfo(Constants.DownloadUpdatesAsync,
                                                         operationProgressChangedEventArgs,
                                                         appInfo, e, e.Message);
                     }
                 }
                 else if (ex.InnerException is RebootPendingException)
                 {
-                    setErrorInfo("DownloadUpdatesAsync",
+                    setErrorInfo(Constants.DownloadUpdatesAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, ex.InnerException, ex.InnerException.Message);
                 }
                 else if (ex.InnerException is ServiceDisabledException)
                 {
-                    setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.ServiceDisabledMessage);
+                    setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex.InnerException, Constants.ServiceDisabledMessage);
                 }
                 else
                 {
-                    setErrorInfo("DownloadUpdatesAsync",
+                    setErrorInfo(Constants.DownloadUpdatesAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, ex.InnerException, ex.InnerException.Message);
                 }
@@ -1029,7 +1029,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             {
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                 string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
-                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, operationResult);
+                setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, operationResult);
             }
             catch (Torritix.Asimov.FrameworkCore.ServiceBlockedException)
             {
@@ -1037,7 +1037,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
                 {
                     SelfUpdateException e = new SelfUpdateException(string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.SelfUpdateMessage, _monitor.CurrentServiceState, operationProgressDetails));
-                    setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, e, e.Message);
+                    setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, e, e.Message);
                 }
                 else if (ServiceStateMonitor.IsChainedUpdate(_monitor.CurrentServiceState))
                 {
@@ -1045,7 +1045,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                         $" \r\nCurrentServiceState: {_monitor.CurrentServiceState}",
                                                         $" \r\nOperationProgressDetails -> {operationProgressDetails}",
                                                         $" \r\n"));
-                    setErrorInfo("DownloadUpdatesAsync",
+                    setErrorInfo(Constants.DownloadUpdatesAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, e, e.Message);
                 }
@@ -1056,22 +1056,22 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                     $" CurrentServiceState: {_monitor.CurrentServiceState}",
                                                     $" Owner: {appInfo.Name}",
                                                     $" Version: {appInfo.Version}"));
-                    setErrorInfo("DownloadUpdatesAsync",
+                    setErrorInfo(Constants.DownloadUpdatesAsync,
                                                     operationProgressChangedEventArgs,
                                                     appInfo, e, e.Message);
                 }
             }
             catch (RebootPendingException ex)
             {
-                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, ex.Message);
+                setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, ex.Message);
             }
             catch (ServiceDisabledException ex)
             {
-                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.ServiceDisabledMessage);
+                setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, Constants.ServiceDisabledMessage);
             }
             catch (Exception ex)
             {
-                setErrorInfo("DownloadUpdatesAsync", operationProgressChangedEventArgs, appInfo, ex, Constants.FailureMessage);
+                setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, Constants.FailureMessage);
             }
             finally
             {
