@@ -304,12 +304,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                         // .Result blocks a pool thread and wraps faults in an AggregateException.
                         // That is why the AggregateException catch below unwraps InnerException
                         // and repeats the direct handlers.
-                        await Task.Run(() =>
-                        {
-                            var applicableUpdatesData = updateClient.GetApplicableUpdatesDataAsync(tokenSource.Token, progress, null, proxyInfo, catalogLocation, extendedParameters).Result;
-                            ApplicableUpdatesExtendendScanData = applicableUpdatesData;
-                            return applicableUpdatesData;
-                        }).ConfigureAwait(false);
+                        await Task.Run(() => ApplicableUpdatesExtendendScanData = updateClient.GetApplicableUpdatesDataAsync(tokenSource.Token, progress, null, proxyInfo, catalogLocation, extendedParameters).Result).ConfigureAwait(false);
 
                         // A cast of null would fail here. That is only reached when the client
                         // returns null, and it then falls into the generic catch.
@@ -623,12 +618,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                         List<Torritix.Asimov.Update.TorritixUpdatePackageInfo> torritixPackageInfoList = Extensions<List<TorritixUpdatePackageInfo>, List<Update.TorritixUpdatePackageInfo>>.Cast(updateComponents);
                         Update.ProxyInfo proxyInfo = Extensions<ProxyInfo, Update.ProxyInfo>.Cast(proxyCredentials);
                         Encryption.EncryptPasswords(proxyInfo, proxyCredentials, extendedParameters);
-                        await Task.Run(() =>
-                        {
-                            var updatesApplyResults = updateClient.ApplyUpdatesAsync(torritixPackageInfoList, tokenSource.Token, false, progress, proxyInfo, catalogLocation, extendedParameters).Result;
-                            UpdatesApplyResults = updatesApplyResults;
-                            return updatesApplyResults;
-                        }).ConfigureAwait(false);
+                        await Task.Run(() => UpdatesApplyResults = updateClient.ApplyUpdatesAsync(torritixPackageInfoList, tokenSource.Token, false, progress, proxyInfo, catalogLocation, extendedParameters).Result).ConfigureAwait(false);
 
                         UpdatesApplyResultsModel = Extensions<Update.ExtendedUpdatesApplyResult, ExtendedUpdatesApplyResult>.Cast(UpdatesApplyResults);
                         // A cancel may be requested while the apply still returns a result. That
@@ -930,12 +920,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                         List<Torritix.Asimov.Update.TorritixUpdatePackageInfo> updateComponentsMapped = Extensions<List<TorritixUpdatePackageInfo>, List<Update.TorritixUpdatePackageInfo>>.Cast(updateComponents);
                         Update.ProxyInfo proxyInfo = Extensions<ProxyInfo, Update.ProxyInfo>.Cast(proxyCredentials);
                         Encryption.EncryptPasswords(proxyInfo, proxyCredentials, extendedParameters);
-                        await Task.Run(() =>
-                        {
-                            var updatesDownloadResult = updateClient.DownloadUpdatesAsync(updateComponentsMapped, tokenSource.Token, progress, proxyInfo, catalogLocation, extendedParameters).Result;
-                            UpdatesDownloadResult = updatesDownloadResult;
-                            return updatesDownloadResult;
-                        }).ConfigureAwait(false);
+                        await Task.Run(() => UpdatesDownloadResult = updateClient.DownloadUpdatesAsync(updateComponentsMapped, tokenSource.Token, progress, proxyInfo, catalogLocation, extendedParameters).Result).ConfigureAwait(false);
 
                         UpdatesDownloadResultModel = Extensions<Update.UpdatesDownloadResult, Models.UpdatesDownloadResult>.Cast(UpdatesDownloadResult);
 
@@ -1237,13 +1222,12 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             }
             catch (Exception ex)
             {
-                ErrorInfo errorInfo = new ErrorInfo()
+                currentProgressInfo.ErrorDetails = new ErrorInfo()
                 {
                     Code = ex.GetType().ToString(),
                     IsRecoverable = false,
                     Message = ex.Message
                 };
-                currentProgressInfo.ErrorDetails = errorInfo;
                 _Logger.Error($"Operation Name = CheckServiceStateAsync,  Code = {ex.GetType()}, Message = {ex.Message}", ex);
             }
 
@@ -1269,8 +1253,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             else
             {
                 operationProgressChangedEventArgs.ErrorInfo = new ErrorInfo();
-                string exType = ex.GetType().ToString();
-                operationProgressChangedEventArgs.ErrorInfo.Code = exType;
+                operationProgressChangedEventArgs.ErrorInfo.Code = ex.GetType().ToString();
                 operationProgressChangedEventArgs.ErrorInfo.Message = message;
                 operationProgressChangedEventArgs.ErrorInfo.IsRecoverable = isRecoverable;
 
