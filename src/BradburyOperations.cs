@@ -1148,8 +1148,8 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             Regex regex = new Regex(@"(?<=Owner\s*=\s*)[a-zA-Z0-9\s*]{0,}(?=,)", RegexOptions.IgnoreCase);
             // The owner of the running operation comes from BusyStateInfo. An owner set earlier by
             // a precheck or a progress tick is kept only when BusyStateInfo names none.
-            var _OwnerName = regex.Match(_monitor.BusyStateInfo).ToString().Trim();
-            _OwnerName = _OwnerName.Length > 0 ? _OwnerName : operationProgressChangedEventArgs.OperationInfo?.Owner ?? _OwnerName;
+            var ownerName = regex.Match(_monitor.BusyStateInfo).ToString().Trim();
+            ownerName = ownerName.Length > 0 ? ownerName : operationProgressChangedEventArgs.OperationInfo?.Owner ?? ownerName;
             operationProgressChangedEventArgs.DriverInstallationInfo = new DriverInstallationInfo()
             {
                 BytesDownloaded = _monitor.ProgressBytesDownlaoded,
@@ -1164,7 +1164,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
 
             operationProgressChangedEventArgs.OperationInfo = new OperationInfo()
             {
-                Owner = _OwnerName,
+                Owner = ownerName,
                 OperationCategory = _monitor.BusyCategory,
                 OperationId = _monitor.OperationId,
                 OperationName = _monitor.OperationName
