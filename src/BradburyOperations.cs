@@ -407,7 +407,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 }
 
             }
-            catch (Torritix.Asimov.FrameworkCore.ServiceBlockedException)
+            catch (ServiceBlockedException)
             {
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
@@ -612,10 +612,10 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                         _monitor = StateMonitorFactory.CreateClientInstance();
                         _monitor.StateChangedEvent += MonitorStateChangedEvent;
                         _monitor.ProgressChangedEvent += progressChangedHandler;
-                        Progress<Torritix.Asimov.Update.OperationProgress> progress = new Progress<Update.OperationProgress>();
+                        Progress<Update.OperationProgress> progress = new Progress<Update.OperationProgress>();
                         // The caller's list is converted to the update library's type before it
                         // crosses to the client.
-                        List<Torritix.Asimov.Update.TorritixUpdatePackageInfo> torritixPackageInfoList = Extensions<List<TorritixUpdatePackageInfo>, List<Update.TorritixUpdatePackageInfo>>.Cast(updateComponents);
+                        List<Update.TorritixUpdatePackageInfo> torritixPackageInfoList = Extensions<List<TorritixUpdatePackageInfo>, List<Update.TorritixUpdatePackageInfo>>.Cast(updateComponents);
                         Update.ProxyInfo proxyInfo = Extensions<ProxyInfo, Update.ProxyInfo>.Cast(proxyCredentials);
                         Encryption.EncryptPasswords(proxyInfo, proxyCredentials, extendedParameters);
                         await Task.Run(() => UpdatesApplyResults = updateClient.ApplyUpdatesAsync(torritixPackageInfoList, tokenSource.Token, false, progress, proxyInfo, catalogLocation, extendedParameters).Result).ConfigureAwait(false);
@@ -714,7 +714,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                                                     appInfo, ex.InnerException, ex.InnerException.Message);
                 }
             }
-            catch (Torritix.Asimov.FrameworkCore.ServiceBlockedException)
+            catch (ServiceBlockedException)
             {
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
@@ -914,10 +914,10 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                         StateMonitorFactory.GetInstance();
                         _monitor.StateChangedEvent += MonitorStateChangedEvent;
                         _monitor.ProgressChangedEvent += progressChangedHandler;
-                        Progress<Torritix.Asimov.Update.OperationProgress> progress = new Progress<Update.OperationProgress>();
+                        Progress<Update.OperationProgress> progress = new Progress<Update.OperationProgress>();
                         // The caller's list is converted to the update library's type before it
                         // crosses to the client.
-                        List<Torritix.Asimov.Update.TorritixUpdatePackageInfo> updateComponentsMapped = Extensions<List<TorritixUpdatePackageInfo>, List<Update.TorritixUpdatePackageInfo>>.Cast(updateComponents);
+                        List<Update.TorritixUpdatePackageInfo> updateComponentsMapped = Extensions<List<TorritixUpdatePackageInfo>, List<Update.TorritixUpdatePackageInfo>>.Cast(updateComponents);
                         Update.ProxyInfo proxyInfo = Extensions<ProxyInfo, Update.ProxyInfo>.Cast(proxyCredentials);
                         Encryption.EncryptPasswords(proxyInfo, proxyCredentials, extendedParameters);
                         await Task.Run(() => UpdatesDownloadResult = updateClient.DownloadUpdatesAsync(updateComponentsMapped, tokenSource.Token, progress, proxyInfo, catalogLocation, extendedParameters).Result).ConfigureAwait(false);
@@ -1016,7 +1016,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                 string operationResult = string.Format("{0} \r\nCurrentServiceState: {1} \r\nOperationProgressDetails -> {2} \r\n", Constants.ServiceBusyMessage, _monitor.CurrentServiceState, operationProgressDetails);
                 setErrorInfo(Constants.DownloadUpdatesAsync, operationProgressChangedEventArgs, appInfo, ex, operationResult);
             }
-            catch (Torritix.Asimov.FrameworkCore.ServiceBlockedException)
+            catch (ServiceBlockedException)
             {
                 string operationProgressDetails = GetProgress(clientRequestID, operationProgressChangedEventArgs);
                 if (ServiceStateMonitor.IsSelfUpdate(_monitor.CurrentServiceState))
